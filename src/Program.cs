@@ -114,7 +114,7 @@ static class NeonInstaller {
             try{ if(info.x>=42||info.y>=42||b.width!=42||b.height!=42||(int)info.x!=(int)item.Attribute("x")||(int)info.y!=(int)item.Attribute("y")) throw new Exception("Size/hotspot mismatch "+file); }
             finally{ DeleteObject(info.color);DeleteObject(info.mask);DestroyCursor(cursor); }
         }
-        Log("Validated 40 cursor files: 42px and embedded hotspots");
+        Log("Validated "+Manifest.Elements("cursor").Count()+" cursor files: 42px and embedded hotspots");
     }
     static int Apply(){
         int count=0;
@@ -169,6 +169,7 @@ static class NeonInstaller {
             // GetIconInfo created are freed.
             IntPtr c=LoadCursor(IntPtr.Zero,(IntPtr)(int)item.Attribute("id")); ICONINFO i; if(c==IntPtr.Zero || !GetIconInfo(c,out i)){report.Add((string)item.Attribute("name")+": unavailable");continue;} BITMAP b;GetObject(i.color,Marshal.SizeOf(typeof(BITMAP)),out b);report.Add(item.Attribute("name").Value+": "+b.width+"x"+b.height+" hotspot="+i.x+","+i.y);DeleteObject(i.color);DeleteObject(i.mask);
         }
+        Directory.CreateDirectory(Dir);
         File.WriteAllLines(Path.Combine(Dir,"system-verification.txt"),report);
     }
     [STAThread]static int Main(string[] args){
@@ -179,11 +180,11 @@ static class NeonInstaller {
             // At login, slots are reapplied only while the flag shows the theme is installed.
             // After a restore this does nothing.
             if(args.Contains("--refresh")){if(File.Exists(Flag)){Apply();Inspect();}return 0;}
-            bool restore=true;
+            bool restore=args.Contains("--restore-silent");
             int p=Array.IndexOf(args,"--protocol");
             // Only a neon-caltania-cursor URL with host apply or restore and no path, query or
             // fragment is accepted. Anything else aborts with an error.
-            if(p >= 0){ Uri u; if(!(p+1<args.Length && Uri.TryCreate(args[p+1],UriKind.Absolute,out u) && u.Scheme=="neon-caltania-cursor" && (u.Host=="apply"||u.Host=="restore") && u.Query=="" && u.Fragment=="" && (u.AbsolutePath==""||u.AbsolutePath=="/"))) throw new Exception("Invalid NEON action URL"); }
+            if(p >= 0){ Uri u; if(!(p+1<args.Length && Uri.TryCreate(args[p+1],UriKind.Absolute,out u) && u.Scheme=="neon-caltania-cursor" && (u.Host=="apply"||u.Host=="restore") && u.Query=="" && u.Fragment=="" && (u.AbsolutePath==""||u.AbsolutePath=="/"))) throw new Exception("Invalid NEON action URL"); restore=u.Host=="restore"; }
             if(restore){Restore();}else{Install();Inspect();}
             // Command-line modes exit without showing a window. Their errors are logged but not
             // shown in a message box.
