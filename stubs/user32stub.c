@@ -15,13 +15,15 @@ typedef struct { int32_t type, width, height, widthBytes; uint16_t planes, bits;
 static unsigned le(const unsigned char *p, int n) { unsigned v = 0; while (n--) v = v << 8 | p[n]; return v; }
 
 static Cursor *load(const char *path) {
-    unsigned char h[62]; FILE *f = fopen(path, "rb");
+    unsigned char h[22], b[12]; FILE *f = fopen(path, "rb");
     if (!f) { errno = 2; return NULL; }  /* ERROR_FILE_NOT_FOUND */
-    size_t n = fread(h, 1, sizeof h, f); fclose(f);
-    /* ICONDIR of type 2 (cursor), its first entry, and that entry's BITMAPINFOHEADER at offset 22 */
-    if (n < sizeof h || le(h, 2) || le(h + 2, 2) != 2 || !le(h + 4, 2) || le(h + 18, 4) != 22 || le(h + 22, 4) != 40) { errno = 13; return NULL; }  /* ERROR_INVALID_DATA */
+    /* ICONDIR of type 2 (cursor), its first entry, and the BITMAPINFOHEADER that entry points at */
+    int ok = fread(h, 1, sizeof h, f) == sizeof h && !le(h, 2) && le(h + 2, 2) == 2 && le(h + 4, 2)
+        && !fseek(f, (long)le(h + 18, 4), SEEK_SET) && fread(b, 1, sizeof b, f) == sizeof b && le(b, 4) == 40;
+    fclose(f);
+    if (!ok) { errno = 13; return NULL; }  /* ERROR_INVALID_DATA */
     Cursor *c = calloc(1, sizeof *c);
-    c->w = (int)le(h + 26, 4); c->h = (int)le(h + 30, 4) / 2; c->x = (int)le(h + 10, 2); c->y = (int)le(h + 12, 2);
+    c->w = (int)le(b + 4, 4); c->h = (int)le(b + 8, 4) / 2; c->x = (int)le(h + 10, 2); c->y = (int)le(h + 12, 2);
     snprintf(c->path, sizeof c->path, "%s", path);
     return c;
 }
@@ -29,9 +31,16 @@ static Cursor *load(const char *path) {
 static char *slots(void) { static char p[4096]; snprintf(p, sizeof p, "%s/.user32stub-cursors", getenv("HOME") ? getenv("HOME") : "."); return p; }
 
 void *LoadImageW(void *h, const uint16_t *name, unsigned type, int w, int height, unsigned flags) {
-    char path[4096]; size_t i = 0;
-    for (; name[i] && i < sizeof path - 1; i++) path[i] = name[i] < 128 ? (char)name[i] : '?';
-    path[i] = 0;
+    char path[4096], *o = path;  /* UTF-16 to UTF-8 */
+    for (; *name && o < path + sizeof path - 5; name++) {
+        unsigned u = *name;
+        if (u >= 0xD800 && u < 0xDC00 && name[1] >= 0xDC00 && name[1] < 0xE000) u = 0x10000 + ((u - 0xD800) << 10) + (*++name - 0xDC00);
+        if (u < 0x80) *o++ = (char)u;
+        else if (u < 0x800) { *o++ = (char)(0xC0 | u >> 6); *o++ = (char)(0x80 | (u & 63)); }
+        else if (u < 0x10000) { *o++ = (char)(0xE0 | u >> 12); *o++ = (char)(0x80 | (u >> 6 & 63)); *o++ = (char)(0x80 | (u & 63)); }
+        else { *o++ = (char)(0xF0 | u >> 18); *o++ = (char)(0x80 | (u >> 12 & 63)); *o++ = (char)(0x80 | (u >> 6 & 63)); *o++ = (char)(0x80 | (u & 63)); }
+    }
+    *o = 0;
     return type == 2 && (flags & 0x10) ? load(path) : NULL;
 }
 
