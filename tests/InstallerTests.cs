@@ -74,6 +74,7 @@ public class InstallerTests {
         AssertBefore();
     }
 
+    // A folder named installed.flag lets the install start as a first one and fails its last write.
     [Fact] public void FailedFirstInstallRollsBack(){
         SetBefore(); Directory.CreateDirectory(Path.Combine(Dir,"installed.flag"));
         Assert.Equal(1,Run("--apply-silent"));
