@@ -151,7 +151,7 @@ static class NeonInstaller {
             // SystemParametersInfo action 87 makes Windows reload cursors from the registry values
             // just written. Apply then sets each system slot directly from the files.
             if(!SystemParametersInfo(87,0,IntPtr.Zero,0)) throw new Win32Exception(Marshal.GetLastWin32Error(),"Cursor theme reload failed"); int applied=Apply(); File.WriteAllText(Flag,"42px / V3 / "+applied+" slots"); Log("Installation successful; original backup retained; login refresh registered");
-        }catch{ if(first)Restore(); throw; }
+        }catch{ if(first)try{Restore();}catch(Exception r){Log("ERROR rollback "+r);} throw; }
     }
     static void Restore(){
         // Without a backup there is nothing to restore, so restore requires a prior install.
