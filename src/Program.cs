@@ -111,7 +111,7 @@ static class NeonInstaller {
             // Each cursor must be exactly 42x42 with its hotspot inside the image and equal to the
             // manifest's x and y. The finally block frees both bitmaps and the cursor even when
             // this check throws.
-            try{ if(info.x>=42||info.y>=42||b.width!=42||b.height!=42||(int)info.x!=(int)item.Attribute("x")||(int)info.y!=(int)item.Attribute("y")) throw new Exception("Size/hotspot mismatch "+file); }
+            try{ if(info.x>=42||info.y>=42||b.width!=42||b.height!=42||info.x!=(int)item.Attribute("x")||info.y!=(int)item.Attribute("y")) throw new Exception("Size/hotspot mismatch "+file); }
             finally{ DeleteObject(info.color);DeleteObject(info.mask);DestroyCursor(cursor); }
         }
         Log("Validated "+Manifest.Elements("cursor").Count()+" cursor files: 42px and embedded hotspots");
@@ -122,7 +122,7 @@ static class NeonInstaller {
             IntPtr c=LoadImageW(IntPtr.Zero,CursorFile(item),2,42,42,0x0010); if(c==IntPtr.Zero)throw new Win32Exception(Marshal.GetLastWin32Error());
             // On success the system takes ownership of the handle, so it is destroyed only on
             // failure.
-            if(SetSystemCursor(c,(uint)(int)item.Attribute("id")))count++; else {
+            if(SetSystemCursor(c,(uint)item.Attribute("id")))count++; else {
                 int err=Marshal.GetLastWin32Error(); DestroyCursor(c); int id=(int)item.Attribute("id");
                 // Failures on these three IDs are logged and skipped. Any other slot failing
                 // aborts the whole apply.
